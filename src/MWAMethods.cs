@@ -734,9 +734,9 @@ namespace NAntTasks
             // An empty or null host means the local server, with no logon or COM security setup.
             if (String.IsNullOrEmpty(host))
             {
-                ServerManager serverMgr = new ServerManager();
+                ServerManager localServerMgr = new ServerManager();
                 Console.WriteLine("Connected to localhost");
-                return serverMgr;
+                return localServerMgr;
             }
 
             IntPtr tokenHandle = new IntPtr(0);
