@@ -234,6 +234,19 @@ namespace NAntTasks.Tests
         }
 
         [Fact]
+        public void ARemoteHostLogsOnAndOpensTheServer()
+        {
+            CreatePool("pool");
+            ServerManager serverManager = null;
+            string output = Captured(() => serverManager = MWAMethods.Logon("remotehost", "user", "pw"));
+
+            Assert.Equal("Connected to remotehost", output.Trim());
+            Assert.True(MWAMethods.ExistsAppPool(serverManager, "pool"));
+            MWAMethods.CreateAppPool("remotehost", "remote", "", "", "", "", null, null, "user", "pw", false, TimeSpan.Zero, "", TimeSpan.MaxValue);
+            Assert.True(MWAMethods.ExistsAppPool(new ServerManager(), "remote"));
+        }
+
+        [Fact]
         public void CertHashStringToByteArrayReadsHexParts()
         {
             Assert.Equal(new byte[] { 0x0A, 0x1B }, MWAMethods.CertHashStringToByteArray("0A:1B"));
