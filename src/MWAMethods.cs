@@ -31,11 +31,12 @@ namespace NAntTasks
 
         public static void CreateApplication(ServerManager serverManager, string websitename, string name, string parentApp, string path, bool enableanonymousauthentication, bool enablebasicauthentication, string apppoolname, bool replaceExisting, string enabledProtocols)
         {
-            // Existence is checked only at the path "/name". An application under parentApp with
-            // the same name is not detected here.
-            if (ExistsApplication(serverManager, websitename, name))
+            // Existence, replacement and the authentication settings all use the application's
+            // path below the site: "parentApp/name" when a parentApp is given, else "name".
+            string appPath = String.IsNullOrEmpty(parentApp) ? name : parentApp + "/" + name;
+            if (ExistsApplication(serverManager, websitename, appPath))
                 if (replaceExisting)
-                    RemoveApplication(serverManager, websitename, name);
+                    RemoveApplication(serverManager, websitename, appPath);
                 else    
                     throw new ArgumentException(string.Format("VDir {0} in the WebSite {1} already exists!", name, websitename));
 
@@ -63,12 +64,10 @@ namespace NAntTasks
                 Console.WriteLine("VDir {0}, Property ApplicationPoolName has been set with the value {1}", name, apppoolname);                
             }
 
-            // The location path is "site/name" and does not include parentApp, so for a nested
-            // application these settings go to the path "site/name".
             Configuration config = serverManager.GetApplicationHostConfiguration();
-            ConfigurationSection anonymousAuthenticationSection = config.GetSection("system.webServer/security/authentication/anonymousAuthentication", websitename + "/" + name);
+            ConfigurationSection anonymousAuthenticationSection = config.GetSection("system.webServer/security/authentication/anonymousAuthentication", websitename + "/" + appPath);
             anonymousAuthenticationSection["enabled"] = enableanonymousauthentication;
-            ConfigurationSection basicAuthenticationSection = config.GetSection("system.webServer/security/authentication/basicAuthentication", websitename + "/" + name);
+            ConfigurationSection basicAuthenticationSection = config.GetSection("system.webServer/security/authentication/basicAuthentication", websitename + "/" + appPath);
             basicAuthenticationSection["enabled"] = enablebasicauthentication;
 
             Console.WriteLine("EnableAnonymousAuthentication was set to {0}", enableanonymousauthentication);
@@ -181,10 +180,8 @@ namespace NAntTasks
                         break;
                 }
                 Console.WriteLine("AppPool {0}, Property IdentityType has been set with the value {1}", name, identitytype);
-                // The credential check compares case-sensitively with "SpecificUser". Only the
-                // exact spelling applies the user name and password, even though the switch above
-                // accepts any case.
-                if (identitytype == "SpecificUser")
+                // The credentials follow the switch above, which accepts any case of "SpecificUser".
+                if (identitytype.ToLower() == "specificuser")
                     if (processmodelusername == null)
                         throw new Exception("No processmodeluser supplied! processmodeluser must be supplied when identitytype is SpecificUser");
                     else
@@ -849,7 +846,7 @@ namespace NAntTasks
                 string[] bindingFactors = b.Split(',');
                 bindings[idx] = new BindingInfo();
 
-                if (bindingFactors.Count() == 3)
+                if (bindingFactors.Count() >= 3)
                 {
                     bindings[idx].protocol = bindingFactors[0];
                     bindings[idx].iisBinding = bindingFactors[1];

@@ -110,6 +110,41 @@ namespace NAntTasks.Tests
         }
 
         [Fact]
+        public void CreateApplicationUnderAParentUsesTheParentPath()
+        {
+            CreateSite("site");
+            CreateApp("site", "a");
+            MWAMethods.CreateApplication("", "site", "a", "p", "/srv/p/a", false, true, "", null, null, true, "");
+
+            ServerManager serverManager = new ServerManager();
+            Assert.Equal(new[] { "/", "/a", "/p/a" }, serverManager.Sites["site"].Applications.Select(a => a.Path));
+            Configuration config = serverManager.GetApplicationHostConfiguration();
+            Assert.Equal("true", config.GetSection("system.webServer/security/authentication/basicAuthentication", "site/p/a")["enabled"]);
+            Assert.Equal("false", config.GetSection("system.webServer/security/authentication/basicAuthentication", "site/a")["enabled"]);
+            Assert.Throws<ArgumentException>(() => MWAMethods.CreateApplication("", "site", "a", "p", "/srv/p/a", false, true, "", null, null, false, ""));
+        }
+
+        [Fact]
+        public void CreateAppPoolAppliesCredentialsForAnyCaseOfSpecificUser()
+        {
+            MWAMethods.CreateAppPool("", "pool", "", "", "", "specificuser", "user", "pw", null, null, false, TimeSpan.Zero, "", TimeSpan.MaxValue);
+
+            ApplicationPoolProcessModel processModel = new ServerManager().ApplicationPools["pool"].ProcessModel;
+            Assert.Equal(ProcessModelIdentityType.SpecificUser, processModel.IdentityType);
+            Assert.Equal("user", processModel.UserName);
+            Assert.Equal("pw", processModel.Password);
+            Assert.Throws<Exception>(() => MWAMethods.CreateAppPool("", "other", "", "", "", "SPECIFICUSER", null, null, null, null, false, TimeSpan.Zero, "", TimeSpan.MaxValue));
+        }
+
+        [Fact]
+        public void CreateWebSiteKeepsTheCertificateOfABindingWithExtraFields()
+        {
+            MWAMethods.CreateWebSite("", "site", "/srv/site", true, false, "", "", "http,*:80:;https,*:443:,0A:1B,x", null, null, false, "");
+
+            Assert.Equal("0A1B", new ServerManager().Sites["site"].Bindings.Last()["CertificateHash"]);
+        }
+
+        [Fact]
         public void CreateFTPSiteAddsOneRuleForEachUser()
         {
             Assert.Equal(0, MWAMethods.CreateFTPSite("", "ftp", 21, false, true, "/srv/ftp", "pool", "Allow", "a,b", "Read", "SslRequire", "SslRequire", null, null, false));
