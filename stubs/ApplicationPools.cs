@@ -23,7 +23,6 @@ namespace Microsoft.Web.Administration
     [Flags]
     public enum RecyclingLogEventOnRecycle
     {
-        None = 0,
         Time = 1,
         Requests = 2,
         Schedule = 4,
@@ -109,7 +108,6 @@ namespace Microsoft.Web.Administration
 
         public bool LoadUserProfile
         {
-            get { return Get("loadUserProfile", false); }
             set { SetAttributeValue("loadUserProfile", value); }
         }
 
@@ -128,7 +126,6 @@ namespace Microsoft.Web.Administration
 
         public RecyclingLogEventOnRecycle LogEventOnRecycle
         {
-            get { return Get("logEventOnRecycle", RecyclingLogEventOnRecycle.None); }
             set { SetAttributeValue("logEventOnRecycle", value); }
         }
 
@@ -152,19 +149,16 @@ namespace Microsoft.Web.Administration
 
         public long PrivateMemory
         {
-            get { return Get("privateMemory", 0L); }
             set { SetAttributeValue("privateMemory", value); }
         }
 
         public long Memory
         {
-            get { return Get("memory", 0L); }
             set { SetAttributeValue("memory", value); }
         }
 
         public long Requests
         {
-            get { return Get("requests", 0L); }
             set { SetAttributeValue("requests", value); }
         }
 

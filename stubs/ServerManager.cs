@@ -12,8 +12,7 @@ namespace Microsoft.Web.Administration
         Starting,
         Started,
         Stopping,
-        Stopped,
-        Unknown
+        Stopped
     }
 
     /// <summary>
