@@ -17,6 +17,7 @@ namespace NAntTasks
         private const uint RPC_C_AUTHN_LEVEL_PKT_PRIVACY = 6;
         private const uint RPC_C_IMP_LEVEL_IMPERSONATE = 3;
         private const uint EOAC_DYNAMIC_CLOAKING = 0x40;
+        private const uint RPC_E_TOO_LATE = 0x80010119;
 
         /// <summary>
         /// TIME_OUT is the longest wait (60 s) for a start or stop to reach its target state.
@@ -254,7 +255,10 @@ namespace NAntTasks
                 // applied.
                 if (GetSite(serverManager, name, false) != null)
                     if (replaceExisting)
-                        RemoveWebSite(serverManager, name);
+                    {
+                        if (RemoveWebSite(serverManager, name) != 0)
+                            throw new Exception("Site could not be removed.");
+                    }
                     else
                     {
                         Console.WriteLine("Site already exists. If you want to apply new settings please delete it from IIS");
@@ -351,7 +355,10 @@ namespace NAntTasks
             Console.WriteLine("BINDINGS -> {0}", bindings);
             if (GetSite(serverManager, name, false) != null)
                 if (replaceExisting)
-                    RemoveWebSite(serverManager, name);
+                {
+                    if (RemoveWebSite(serverManager, name) != 0)
+                        throw new Exception("Site could not be removed.");
+                }
                 else
                     throw new Exception("Site already exists.");
 
@@ -406,7 +413,7 @@ namespace NAntTasks
                         binding.SetAttributeValue("bindingInformation", b.iisBinding);
                         // Later certificate bindings store the hash as a hex string with the
                         // colons removed. For example, "0A:1B" becomes "0A1B".
-                        binding.SetAttributeValue("CertificateHash", b.certificateHash.Replace(":", ""));
+                        binding.SetAttributeValue("certificateHash", b.certificateHash.Replace(":", ""));
                         site.Bindings.Add(binding);
                         Console.WriteLine("Created binding: protocol {0}, iisBinding {1}, certificateHash {2}", b.protocol, b.iisBinding, b.certificateHash);
                     }
@@ -769,11 +776,12 @@ namespace NAntTasks
             // CoInitializeSecurity runs after Impersonate so the DCOM calls made by
             // ServerManager.OpenRemote use the impersonated credentials. Packet privacy encrypts
             // each call, impersonate level lets the server act as the caller, and dynamic cloaking
-            // makes COM use the thread's current token on each call. Any non-zero HRESULT throws.
+            // makes COM use the thread's current token on each call. Any non-zero HRESULT throws,
+            // except RPC_E_TOO_LATE, which means security was already set earlier in this process.
             uint coInitializeSecurityRes = CoInitializeSecurity(IntPtr.Zero, -1, IntPtr.Zero, IntPtr.Zero, RPC_C_AUTHN_LEVEL_PKT_PRIVACY,
                 RPC_C_IMP_LEVEL_IMPERSONATE, IntPtr.Zero, EOAC_DYNAMIC_CLOAKING, IntPtr.Zero);
 
-            if (coInitializeSecurityRes != 0)
+            if (coInitializeSecurityRes != 0 && coInitializeSecurityRes != RPC_E_TOO_LATE)
                 throw new Exception(String.Format("Did not CoInitializeSecurity() successfully! Error: {0}", coInitializeSecurityRes));
 
             ServerManager serverMgr = ServerManager.OpenRemote(host);

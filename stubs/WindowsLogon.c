@@ -12,7 +12,12 @@ int LogonUser(const char *userName, const char *domain, const char *password, in
     return 1;
 }
 
+/* Succeeds once in a process; later calls return RPC_E_TOO_LATE, as security is set only once. */
 unsigned int CoInitializeSecurity(void *securityDescriptor, int authServiceCount, void *authServices, void *reserved, unsigned int authLevel, unsigned int impersonationLevel, void *authList, unsigned int capabilities, void *reserved3)
 {
+    static int initialized = 0;
+    if (initialized)
+        return 0x80010119u;
+    initialized = 1;
     return 0;
 }

@@ -84,7 +84,7 @@ namespace NAntTasks.Tests
             ServerManager serverManager = new ServerManager();
             Site site = serverManager.Sites["site"];
             Assert.Equal(new[] { "http *:80:", "https *:443:" }, site.Bindings.Select(b => b["protocol"] + " " + b["bindingInformation"]));
-            Assert.Equal("0A1B", site.Bindings.Last()["CertificateHash"]);
+            Assert.Equal("0A1B", site.Bindings.Last()["certificateHash"]);
             Assert.Equal("pool", site.Applications["/"].ApplicationPoolName);
             Assert.Equal("http,https", site.Applications["/"].EnabledProtocols);
             Assert.False(site.ServerAutoStart);
@@ -141,7 +141,7 @@ namespace NAntTasks.Tests
         {
             MWAMethods.CreateWebSite("", "site", "/srv/site", true, false, "", "", "http,*:80:;https,*:443:,0A:1B,x", null, null, false, "");
 
-            Assert.Equal("0A1B", new ServerManager().Sites["site"].Bindings.Last()["CertificateHash"]);
+            Assert.Equal("0A1B", new ServerManager().Sites["site"].Bindings.Last()["certificateHash"]);
         }
 
         [Fact]
