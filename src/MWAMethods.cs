@@ -366,20 +366,20 @@ namespace NAntTasks
             // Each entry in bindings is "protocol,bindingInformation[,certHash]", and entries are
             // separated by ';'. For example, "http,*:80:;https,*:443:,0A:1B" gives two bindings.
             BindingInfo[] bindingInfos = GetBindings(bindings);
-            // flag records whether Sites.Add has already run. The first binding must create the
-            // site, and later bindings are appended to it.
-            bool flag = false;
+            // siteCreated records whether Sites.Add has already run. The first binding must create
+            // the site, and later bindings are appended to it.
+            bool siteCreated = false;
             for (int i = 0; i < bindingInfos.Count(); i++)
             {
                 BindingInfo b = bindingInfos[i];
                 if (b.certificateHash.Equals(""))
                 {
-                    //flag variable to tell us if we have made a call to serverManager.Sites.Add once
+                    //siteCreated tells us if we have made a call to serverManager.Sites.Add once
                     //this must be run to create the site and the appool 
-                    if (!flag)
+                    if (!siteCreated)
                     {
                         site = serverManager.Sites.Add(name, b.protocol, b.iisBinding, path);
-                        flag = true;
+                        siteCreated = true;
                         Console.WriteLine("Created WebSite {0} with the path {1}", name, path);
                         Console.WriteLine("Created the first binding: protocol {0}, iisBinding {1}", b.protocol, b.iisBinding);
 
@@ -395,13 +395,13 @@ namespace NAntTasks
                 }
                 if (!b.certificateHash.Equals(""))
                 {
-                    if (!flag)
+                    if (!siteCreated)
                     {
                         // For a first binding that has a certificate, this Sites.Add overload
                         // takes the hash as bytes. The protocol field of that entry is not passed
                         // to the call.
                         site = serverManager.Sites.Add(name, b.iisBinding, path, CertHashStringToByteArray(b.certificateHash));
-                        flag = true;
+                        siteCreated = true;
                         Console.WriteLine("Created WebSite {0} with the path {1}", name, path);
                         Console.WriteLine("Created first binding: protocol {0}, iisBinding {1}, certificateHash {2}", b.protocol, b.iisBinding, b.certificateHash);
                     }
@@ -469,16 +469,16 @@ namespace NAntTasks
 
         public static void RemoveApplication(ServerManager serverManager, string websitename, string name)
         {
-            bool flag = false;
+            bool deleted = false;
             Application app = serverManager.Sites[websitename].Applications[string.Format("/{0}", name)];
             if (app != null)
             {
                 serverManager.Sites[websitename].Applications.Remove(app);
                 Console.WriteLine("Deleted Application {0} in the WebSite {1}", name, websitename);
-                flag = true;
+                deleted = true;
             }
 
-            if (!flag)
+            if (!deleted)
                 Console.WriteLine("DID NOT DELETE Application {0} in the Website {1}. Application was not found on the IIS.", name, websitename);
 
             serverManager.CommitChanges();
@@ -658,7 +658,7 @@ namespace NAntTasks
         {
             try
             {
-                bool flag = false;
+                bool deleted = false;
                 SiteCollection sites = serverManager.Sites;
                 // The loop breaks right after Remove, so the collection is never enumerated after
                 // it changes.
@@ -667,12 +667,12 @@ namespace NAntTasks
                     {
                         serverManager.Sites.Remove(site);
                         Console.WriteLine("Deleted WebSite {0}", name);
-                        flag = true;
+                        deleted = true;
                         break;
                     }
                 serverManager.CommitChanges();
 
-                if (!flag)
+                if (!deleted)
                     Console.WriteLine("DID NOT DELETE WebSite {0}. WebSite was not found on the IIS.", name);
 
                 return 0;
