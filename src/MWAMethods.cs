@@ -210,9 +210,9 @@ namespace NAntTasks
             {
                 // splits periodicScheduledDailyRecycle on | and loops over. each string value is split on ":" so the first index is hours, second minutes, third seconds
                 // this is then added to the newAppPool time span
-                foreach (String i in periodicScheduledDailyRecycle.Split('|'))
+                foreach (String scheduleEntry in periodicScheduledDailyRecycle.Split('|'))
                 {
-                    string[] hoursMinutesSeconds = i.Split(':');
+                    string[] hoursMinutesSeconds = scheduleEntry.Split(':');
                     TimeSpan timespanofSchedule = new TimeSpan(Int32.Parse(hoursMinutesSeconds[0]), Int32.Parse(hoursMinutesSeconds[1]), Int32.Parse(hoursMinutesSeconds[2]));
                     newAppPool.Recycling.PeriodicRestart.Schedule.Add(timespanofSchedule);
                 }
@@ -811,9 +811,9 @@ namespace NAntTasks
             String[] strArr = str.Split(':');
             byte[] array = new byte[strArr.Count()];
             int j = 0;
-            foreach (String i in strArr)
+            foreach (String hexPart in strArr)
             {
-                array[j] = (byte)Convert.ToInt32(i, 16);
+                array[j] = (byte)Convert.ToInt32(hexPart, 16);
                 j++;
             }
             return array;
