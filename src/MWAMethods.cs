@@ -663,7 +663,7 @@ namespace NAntTasks
                 // The loop breaks right after Remove, so the collection is never enumerated after
                 // it changes.
                 foreach (Site site in sites)
-                    if ((site.Name.ToLower().Equals(name.ToLower())))
+                    if (site.Name.ToLower().Equals(name.ToLower()))
                     {
                         serverManager.Sites.Remove(site);
                         Console.WriteLine("Deleted WebSite {0}", name);
@@ -743,7 +743,7 @@ namespace NAntTasks
                 return localServerMgr;
             }
 
-            IntPtr tokenHandle = new IntPtr(0);
+            IntPtr tokenHandle = IntPtr.Zero;
 
             // With no user name, the logon uses the name of the current Windows identity. A null
             // password is sent as an empty string.
@@ -765,7 +765,7 @@ namespace NAntTasks
                0, // LOGON32_PROVIDER_DEFAULT
                ref tokenHandle);
 
-            if (res == false)
+            if (!res)
                 throw new Exception(String.Format("An error occurred: {0}!", Errors.GetErrorMessage()));
 
             // Impersonation applies to the current thread, so the remote ServerManager must be
@@ -844,7 +844,7 @@ namespace NAntTasks
         /// </summary>
         private static BindingInfo[] GetBindings(string bindingsStr)
         {
-            int bindingLength = bindingsStr.Count((f => f == ';')) + 1;
+            int bindingLength = bindingsStr.Count(f => f == ';') + 1;
             BindingInfo[] bindings = new BindingInfo[bindingLength];
             string[] bindingsArray = bindingsStr.Split(';');
 
